@@ -91,6 +91,6 @@ class Orbita {
     // Passing false keeps a missing Run value from throwing.
     using(var run=Registry.CurrentUser.OpenSubKey(RunKey,true))if(run!=null)run.DeleteValue(RunName,false);
     // Only shortcuts that point to this exe are deleted.
-    foreach(var short1 in new[]{start,desktop})if(File.Exists(short1)){dynamic w=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));if(w.CreateShortcut(short1).TargetPath==exe)File.Delete(short1);}
+    foreach(var short1 in new[]{start,desktop})if(File.Exists(short1)){dynamic w=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");if(w.CreateShortcut(short1).TargetPath==exe)File.Delete(short1);}
     // Remaining PE is the running file that Windows unlocks after this process exits.
     File.Move(exe,Path.Combine(Path.GetTempPath(),"Orbita-"+Guid.NewGuid().ToString("N")+".tmp"));if(Directory.GetFileSystemEntries(root).Length==0)Directory.Delete(root);Registry.CurrentUser.DeleteSubKey(Reg,false);}}

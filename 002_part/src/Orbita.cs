@@ -134,7 +134,7 @@ class Orbita
  static void Shortcut(string path)
  {
   // Uses late-bound WScript.Shell COM. The ",0" suffix selects the first icon in the exe.
-  dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+  dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
   dynamic s=shell.CreateShortcut(path);s.TargetPath=exe;s.WorkingDirectory=root;s.IconLocation=exe+",0";s.Save();
  }
  static void Install(bool link,bool auto)
@@ -160,7 +160,7 @@ class Orbita
    {
     string oldPath=Path.Combine(Path.GetDirectoryName(path),old);
     if(!File.Exists(oldPath))continue;
-    dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+    dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
     if(string.Equals((string)shell.CreateShortcut(oldPath).TargetPath,exe,System.StringComparison.OrdinalIgnoreCase))
     {if(!File.Exists(path))Shortcut(path);File.Delete(oldPath);}
    }
