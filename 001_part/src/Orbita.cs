@@ -31,6 +31,8 @@ class Orbita {
   static Process Server(string dir,int port,bool open,string data=null){
     var p=new ProcessStartInfo(Path.Combine(dir,"node.exe"),"server.mjs --desktop");p.RedirectStandardOutput=true;p.RedirectStandardError=true;p.UseShellExecute=false;p.CreateNoWindow=true;p.WorkingDirectory=dir;
     p.EnvironmentVariables["ORBITA_PORT"]=port.ToString();if(data!=null)p.EnvironmentVariables["ORBITA_DATA"]=data;p.EnvironmentVariables.Remove("NODE_OPTIONS");return Process.Start(p);}
+  // Mono's shell execute finds xdg-open for a URL but does not run it, so under Mono it is run directly.
+  static void Browse(string url){if(Type.GetType("Mono.Runtime")!=null)Process.Start("xdg-open",url);else Process.Start(url);}
   static void Error(string msg){MessageBox.Show(msg,Product,MessageBoxButtons.OK,MessageBoxIcon.Error);}
   [STAThread]static int Main(string[] args){
     try{
@@ -43,13 +45,13 @@ class Orbita {
         // Blocks until the server prints its first line, so the URL is known before the browser or
         // the tray uses it.
         var url=Address(server);
-        if(!fromRun)Process.Start(url);
+        if(!fromRun)Browse(url);
         // If the server has already exited within 800 ms of printing its address, the launcher
         // returns 0 without showing a tray icon.
         if(server.WaitForExit(800))return 0;using(var tray=new NotifyIcon()){
         tray.Icon=System.Drawing.Icon.ExtractAssociatedIcon(exe);tray.Text=Product;tray.Visible=true;
         tray.ContextMenuStrip=new ContextMenuStrip();
-        EventHandler open=(s,e)=>Process.Start(url);
+        EventHandler open=(s,e)=>Browse(url);
         tray.DoubleClick+=open;tray.BalloonTipClicked+=open;
         tray.ContextMenuStrip.Items.Add("Abrir Dordetro Kairos",null,open);
         tray.ContextMenuStrip.Items.Add("Salir",null,(s,e)=>Application.Exit());

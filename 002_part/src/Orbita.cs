@@ -76,7 +76,7 @@ class Orbita
     go.Click+=delegate{ go.Enabled=false;go.Text="Instalando…";f.Refresh();
       try{Install(link.Checked,auto.Checked);if(run.Checked)Process.Start(exe);else MessageBox.Show("Instalación completada. Abre Dordetro Kairos desde Inicio.",Product);f.Close();}
       catch(Exception z){Error(z.Message);go.Enabled=true;go.Text="Instalar";}};
-    f.Controls.AddRange(new Control[]{p,q,link,run,auto,r,go});f.CancelButton=r;Application.Run(f);
+    f.Controls.AddRange(new Control[]{p,q,link,run,auto,r,go});f.CancelButton=r;f.ShowDialog();
    }
    return 0;
   }catch(Exception ex){if(args.Length==1&&args[0]=="--check"){Console.Error.WriteLine(ex);return 1;}Error(ex.Message);return 1;}
