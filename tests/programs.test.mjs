@@ -19,7 +19,7 @@ const env = (h = home) => ({ ...process.env, HOME: h, TMPDIR: h, MONO_IOMAP: 'al
 const mono = (args, options = {}) => spawnSync('mono', args, { encoding: 'utf8', timeout: 90000, env: env(), ...options });
 const read = file => (fs.existsSync(file) ? fs.readFileSync(file, 'utf8') : '');
 const until = async (check, what) => {
-  for (let i = 0; i < 100; i++, await sleep(200)) if (check()) return;
+  for (let i = 0, found; i < 100; i++, await sleep(200)) if ((found = check())) return found;
   assert.fail('waited in vain for ' + what);
 };
 const window = name => spawnSync('xdotool', ['search', '--name', name], { encoding: 'utf8' }).stdout.trim().split('\n')[0];
@@ -83,8 +83,8 @@ test('launcher --check without node.exe writes the failure to stderr and exits 1
 
 test('--uninstall answered Yes removes the app, its shortcuts and keys, and keeps the data', async () => {
   const run = spawn('mono', [exe, '--uninstall'], { cwd: root, env: env() }), exited = once(run, 'exit');
-  await until(() => window('^Dordetro Kairos$'), 'the question');
-  execFileSync('xdotool', ['windowfocus', window('^Dordetro Kairos$'), 'key', 'Return']);
+  const question = await until(() => window('^Dordetro Kairos$'), 'the question');
+  execFileSync('xdotool', ['windowfocus', question, 'key', 'Return']);
   assert.deepEqual(await exited, [0, null]);
   assert.ok(!fs.existsSync(root));
   assert.ok(!fs.existsSync(path.join(home, 'Desktop/Dordetro Kairos.lnk')));
