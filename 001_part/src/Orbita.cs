@@ -43,8 +43,8 @@ class Orbita {
       var fromRun=args.Length==1&&args[0]=="--background";Process server=Server(root,5173,true);
       using(server){
         // Blocks until the server prints its first line, so the URL is known before the browser or
-        // the tray uses it.
-        var url=Address(server);
+        // the tray uses it; both streams are then drained so the server never waits on a full pipe.
+        var url=Address(server);server.StandardOutput.BaseStream.CopyToAsync(Stream.Null);server.StandardError.BaseStream.CopyToAsync(Stream.Null);
         if(!fromRun)Browse(url);
         // If the server has already exited within 800 ms of printing its address, the launcher
         // returns 0 without showing a tray icon.

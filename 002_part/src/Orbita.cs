@@ -127,7 +127,7 @@ class Orbita
      if(!http.DownloadString(base1+"/data").Contains("\"rev\""))throw new Exception("El almacenamiento en archivos no responde.");
     }
    }
-   finally{if(!server.HasExited){server.Kill();server.WaitForExit();}}
+   finally{first.Stop();if(!server.HasExited){server.Kill();server.WaitForExit();}}
   }
   finally{foreach(string f in files)File.Delete(Path.Combine(tmp,f));File.Delete(Path.Combine(tmp,"port.txt"));if(Directory.Exists(Path.Combine(tmp,"datos")))Directory.Delete(Path.Combine(tmp,"datos"),true);if(Directory.Exists(Path.Combine(tmp,"web")))Directory.Delete(Path.Combine(tmp,"web"));if(Directory.Exists(tmp))Directory.Delete(tmp);}
  }
