@@ -9,7 +9,7 @@ import { test } from 'node:test';
 import { setTimeout as sleep } from 'node:timers/promises';
 import { temp } from './serve.mjs';
 
-const installer = new URL('../002_part/bin/Debug/net48/InstalarDordetroKairos.exe', import.meta.url).pathname;
+const installer = new URL('../Instalar/bin/Debug/net48/InstalarDordetroKairos.exe', import.meta.url).pathname;
 const home = temp(), root = path.join(home, '.local/share/Programs/OrbitaAura'), exe = path.join(root, 'Orbita.exe');
 const registry = path.join(home, '.mono/registry/CurrentUser/software/microsoft/windows/currentversion');
 const browsed = path.join(home, 'browsed.txt'), browser = path.join(home, 'browser.sh');
