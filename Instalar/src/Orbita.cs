@@ -43,10 +43,10 @@ class Orbita
  /// folder reach server.mjs through environment variables. NODE_OPTIONS is removed so an inherited
  /// value is not passed to node.
  /// </summary>
- static System.Diagnostics.Process Server(string dir,int port,bool open,string data=null)
+ static Process Server(string dir,int port,bool open,string data=null)
  {
-  var f=new System.Diagnostics.ProcessStartInfo(Path.Combine(dir,"node.exe"),"server.mjs --desktop");
-  f.RedirectStandardOutput=true;f.RedirectStandardError=true;f.UseShellExecute=false;f.CreateNoWindow=true;f.WorkingDirectory=dir;f.EnvironmentVariables["ORBITA_PORT"]=port.ToString();if(data!=null)f.EnvironmentVariables["ORBITA_DATA"]=data;f.EnvironmentVariables.Remove("NODE_OPTIONS");return System.Diagnostics.Process.Start(f);
+  var f=new ProcessStartInfo(Path.Combine(dir,"node.exe"),"server.mjs --desktop");
+  f.RedirectStandardOutput=true;f.RedirectStandardError=true;f.UseShellExecute=false;f.CreateNoWindow=true;f.WorkingDirectory=dir;f.EnvironmentVariables["ORBITA_PORT"]=port.ToString();if(data!=null)f.EnvironmentVariables["ORBITA_DATA"]=data;f.EnvironmentVariables.Remove("NODE_OPTIONS");return Process.Start(f);
  }
  static void Error(string msg){MessageBox.Show(msg,Product,MessageBoxButtons.OK,MessageBoxIcon.Error);}
  [STAThread]
@@ -81,13 +81,13 @@ class Orbita
    return 0;
   }catch(Exception ex){if(args.Length==1&&args[0]=="--check"){Console.Error.WriteLine(ex);return 1;}Error(ex.Message);return 1;}
  }
- static string Address(System.Diagnostics.Process p)
+ static string Address(Process p)
  {
   var line=p.StandardOutput.ReadLineAsync();
   if(!line.Wait(15000)){if(!p.HasExited)p.Kill();throw new Exception("El servidor tardó demasiado en iniciar.");}
   string address=line.Result;
   if(address==null)throw new Exception("No se pudo iniciar Dordetro Kairos.\n"+p.StandardError.ReadToEnd());
-  if(!System.Text.RegularExpressions.Regex.IsMatch(address,"^http://127\\.0\\.0\\.1:\\d{1,5}$"))throw new Exception("Dirección local inesperada.");
+  if(!Regex.IsMatch(address,"^http://127\\.0\\.0\\.1:\\d{1,5}$"))throw new Exception("Dirección local inesperada.");
   return address;
  }
  static void Extract(string dir)
@@ -141,8 +141,8 @@ class Orbita
  {
   // Stops only for an Orbita process in this session whose image is the installed exe. Same-named
   // processes elsewhere are ignored.
-  foreach(System.Diagnostics.Process running in System.Diagnostics.Process.GetProcessesByName("Orbita"))
-   if(running.SessionId==System.Diagnostics.Process.GetCurrentProcess().SessionId && running.MainModule.FileName==exe) throw new Exception("Antes de actualizar, cierra Dordetro Kairos u Órbita desde el icono junto al reloj. Si hay un aviso de la versión anterior, ciérralo también.");
+  foreach(Process running in Process.GetProcessesByName("Orbita"))
+   if(running.SessionId==Process.GetCurrentProcess().SessionId && running.MainModule.FileName==exe) throw new Exception("Antes de actualizar, cierra Dordetro Kairos u Órbita desde el icono junto al reloj. Si hay un aviso de la versión anterior, ciérralo también.");
   // A non-empty folder without the uninstall key is refused, so its files are not overwritten.
   // With the key present, this is an update and the files are replaced.
   if(Directory.Exists(root) && Directory.GetFileSystemEntries(root).Length>0 && Registry.CurrentUser.OpenSubKey(Reg)==null)
@@ -161,7 +161,7 @@ class Orbita
     string oldPath=Path.Combine(Path.GetDirectoryName(path),old);
     if(!File.Exists(oldPath))continue;
     dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
-    if(string.Equals((string)shell.CreateShortcut(oldPath).TargetPath,exe,System.StringComparison.OrdinalIgnoreCase))
+    if(string.Equals((string)shell.CreateShortcut(oldPath).TargetPath,exe,StringComparison.OrdinalIgnoreCase))
     {if(!File.Exists(path))Shortcut(path);File.Delete(oldPath);}
    }
   // When auto is true, the login command starts the exe with --background. When false, the value
