@@ -23,10 +23,10 @@ using Microsoft.Win32;
 class Orbita
 {
  /// <summary>
- /// Install writes or deletes RunName under RunKey. The presence of the Reg key marks the folder as
- /// a previous install of this product.
+ /// Install writes or deletes RunName under RunKey. The presence of UninstallKey marks the folder as a
+ /// previous install of this product.
  /// </summary>
- const string RunKey="Software\\Microsoft\\Windows\\CurrentVersion\\Run", RunName="DordetroKairos", Product="Dordetro Kairos", Reg="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\OrbitaAura";
+ const string RunKey="Software\\Microsoft\\Windows\\CurrentVersion\\Run", RunName="DordetroKairos", Product="Dordetro Kairos", UninstallKey="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\OrbitaAura";
  static string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","OrbitaAura");
  static string exe=Path.Combine(root,"Orbita.exe");
  static string desktop=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"Dordetro Kairos.lnk");
@@ -64,19 +64,19 @@ class Orbita
     f.Text="Instalar Dordetro Kairos";f.ClientSize=new Size(480,334);f.StartPosition=FormStartPosition.CenterScreen;f.FormBorderStyle=FormBorderStyle.FixedDialog;f.MaximizeBox=false;f.MinimizeBox=false;
     f.Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
     f.BackColor=Color.FromArgb(16,17,31);f.ForeColor=Color.FromArgb(245,244,255);f.Font=new Font("Segoe UI",10f);
-    var p=new Label{Text=Product,Left=25,Top=20,Width=425,Height=48,ForeColor=Color.FromArgb(203,180,255),Font=new Font("Segoe UI",21f,FontStyle.Bold)};
-    var q=new Label{Text="Tu tiempo, en orden   ·   v1.3.1\n\nSe instalará para tu usuario y se abrirá en tu navegador.\nLas tareas se guardan en archivos de tu equipo (carpeta Dordetro\\Agenda).",Left=29,Top=74,Height=92,Width=440};
+    var title=new Label{Text=Product,Left=25,Top=20,Width=425,Height=48,ForeColor=Color.FromArgb(203,180,255),Font=new Font("Segoe UI",21f,FontStyle.Bold)};
+    var intro=new Label{Text="Tu tiempo, en orden   ·   v1.3.1\n\nSe instalará para tu usuario y se abrirá en tu navegador.\nLas tareas se guardan en archivos de tu equipo (carpeta Dordetro\\Agenda).",Left=29,Top=74,Height=92,Width=440};
     var link=new CheckBox{Text="Crear acceso directo en el escritorio",Checked=true,Top=169,Left=30,Width=415};
     var run=new CheckBox{Text="Abrir Dordetro Kairos al terminar",Checked=true,Top=197,Left=30,Width=415};
     var auto=new CheckBox{Text="Iniciar con Windows para avisarme con la app cerrada",Checked=true,Top=225,Left=30,Width=415};
-    var r=new Button{Text="Cancelar",FlatStyle=FlatStyle.Flat,DialogResult=DialogResult.Cancel,Left=200,Top=278,Width=110,Height=36};
-    var go=new Button{Text="Instalar",BackColor=p.ForeColor,ForeColor=f.BackColor,FlatStyle=FlatStyle.Flat,Left=320,Top=278,Width=130,Height=36};
+    var cancel=new Button{Text="Cancelar",FlatStyle=FlatStyle.Flat,DialogResult=DialogResult.Cancel,Left=200,Top=278,Width=110,Height=36};
+    var go=new Button{Text="Instalar",BackColor=title.ForeColor,ForeColor=f.BackColor,FlatStyle=FlatStyle.Flat,Left=320,Top=278,Width=130,Height=36};
     // Install runs on the UI thread, so the button is disabled and repainted before the form
     // blocks. On failure the button is restored so the user can retry.
     go.Click+=delegate{ go.Enabled=false;go.Text="Instalando…";f.Refresh();
       try{Install(link.Checked,auto.Checked);if(run.Checked)Process.Start(exe);else MessageBox.Show("Instalación completada. Abre Dordetro Kairos desde Inicio.",Product);f.Close();}
-      catch(Exception z){Error(z.Message);go.Enabled=true;go.Text="Instalar";}};
-    f.Controls.AddRange(new Control[]{p,q,link,run,auto,r,go});f.CancelButton=r;f.ShowDialog();
+      catch(Exception ex){Error(ex.Message);go.Enabled=true;go.Text="Instalar";}};
+    f.Controls.AddRange(new Control[]{title,intro,link,run,auto,cancel,go});f.CancelButton=cancel;f.ShowDialog();
    }
    return 0;
   }catch(Exception ex){if(args.Length==1&&args[0]=="--check"){Console.Error.WriteLine(ex);return 1;}Error(ex.Message);return 1;}
@@ -111,20 +111,20 @@ class Orbita
     using(WebClient http=new WebClient())
     {
      // The listener is released only after the server has reported its address.
-     http.Proxy=null;string base1=Address(server);first.Stop();
-     if(!http.DownloadString(base1+"/").Contains(Product)||!http.DownloadString(base1+"/app.js").Contains("orbita.v1"))throw new Exception("Identidad o almacenamiento incorrectos.");
-     if(new Uri(base1).Port==busy)throw new Exception("No se cambió el puerto ocupado.");
+     http.Proxy=null;string url=Address(server);first.Stop();
+     if(!http.DownloadString(url+"/").Contains(Product)||!http.DownloadString(url+"/app.js").Contains("orbita.v1"))throw new Exception("Identidad o almacenamiento incorrectos.");
+     if(new Uri(url).Port==busy)throw new Exception("No se cambió el puerto ocupado.");
      // A second server on the same busy port and data folder must print the same address and exit
      // with code 0 within 5 seconds. This shows it reused the running instance instead of starting
      // another.
      using(var second=Server(tmp,busy,false,Path.Combine(tmp,"datos")))
-     {try{if(Address(second)!=base1||!second.WaitForExit(5000)||second.ExitCode!=0)throw new Exception("No se reutilizó el servidor.");}finally{if(!second.HasExited)second.Kill();}}
+     {try{if(Address(second)!=url||!second.WaitForExit(5000)||second.ExitCode!=0)throw new Exception("No se reutilizó el servidor.");}finally{if(!second.HasExited)second.Kill();}}
      // Polls /state up to 30 times, 200 ms apart (about 6 seconds), ignoring WebExceptions. It
      // fails at once if the server exits.
-     for(int i=0;i<30;i++){try{if(http.DownloadString(base1+"/state").Contains("orbita"))break;}catch(WebException){}if(server.HasExited||i==29)throw new Exception("Fallo al iniciar el servidor");System.Threading.Thread.Sleep(200);}
+     for(int i=0;i<30;i++){try{if(http.DownloadString(url+"/state").Contains("orbita"))break;}catch(WebException){}if(server.HasExited||i==29)throw new Exception("Fallo al iniciar el servidor");System.Threading.Thread.Sleep(200);}
      // Each asset must be at least 200 bytes. The exception message is the path that failed.
-     foreach(var u in new[]{"/","/app.js","/store.js","/reminders.js","/backend.js","/aura-local.js","/web/planet.js","/hills.svg","/style.css"})if(http.DownloadData(base1+u).Length<200)throw new Exception(u);
-     if(!http.DownloadString(base1+"/data").Contains("\"rev\""))throw new Exception("El almacenamiento en archivos no responde.");
+     foreach(var u in new[]{"/","/app.js","/store.js","/reminders.js","/backend.js","/aura-local.js","/web/planet.js","/hills.svg","/style.css"})if(http.DownloadData(url+u).Length<200)throw new Exception(u);
+     if(!http.DownloadString(url+"/data").Contains("\"rev\""))throw new Exception("El almacenamiento en archivos no responde.");
     }
    }
    finally{first.Stop();if(!server.HasExited){server.Kill();server.WaitForExit();}}
@@ -145,10 +145,10 @@ class Orbita
    if(running.SessionId==Process.GetCurrentProcess().SessionId && running.MainModule.FileName==exe) throw new Exception("Antes de actualizar, cierra Dordetro Kairos u Órbita desde el icono junto al reloj. Si hay un aviso de la versión anterior, ciérralo también.");
   // A non-empty folder without the uninstall key is refused, so its files are not overwritten.
   // With the key present, this is an update and the files are replaced.
-  if(Directory.Exists(root) && Directory.GetFileSystemEntries(root).Length>0 && Registry.CurrentUser.OpenSubKey(Reg)==null)
+  if(Directory.Exists(root) && Directory.GetFileSystemEntries(root).Length>0 && Registry.CurrentUser.OpenSubKey(UninstallKey)==null)
    throw new Exception("La carpeta de destino ya contiene otros archivos: "+root);
   Extract(root);
-  using(RegistryKey k=Registry.CurrentUser.CreateSubKey(Reg))
+  using(RegistryKey k=Registry.CurrentUser.CreateSubKey(UninstallKey))
   {k.SetValue("DisplayName",Product);k.SetValue("DisplayVersion","1.3.1");k.SetValue("DisplayIcon",exe);k.SetValue("InstallLocation",root);k.SetValue("UninstallString","\""+exe+"\" --uninstall");k.SetValue("NoModify",1);k.SetValue("NoRepair",1);}
   Shortcut(start);
   if(link)Shortcut(desktop);

@@ -22,7 +22,7 @@ class Orbita {
   static string start=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Dordetro Kairos.lnk");
   // Only product files are removed.
   static string[] files={"Orbita.exe","node.exe","NODE-LICENSE.txt","index.html","style.css","app.js","store.js","backend.js","aura-local.js","version.json","reminders.js","web/planet.js","hills.svg","models.mjs","filestore.mjs","server.mjs","LEEME.md"};
-  const string Reg="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\OrbitaAura";
+  const string UninstallKey="Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\OrbitaAura";
   /// <summary>
   /// Runs node.exe with server.mjs, with both output streams redirected and no window, passing the
   /// port in ORBITA_PORT and, when given, the data folder in ORBITA_DATA. NODE_OPTIONS is removed
@@ -93,6 +93,6 @@ class Orbita {
     // Passing false keeps a missing Run value from throwing.
     using(var run=Registry.CurrentUser.OpenSubKey(RunKey,true))if(run!=null)run.DeleteValue(RunName,false);
     // Only shortcuts that point to this exe are deleted.
-    foreach(var short1 in new[]{start,desktop})if(File.Exists(short1)){dynamic w=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");if(w.CreateShortcut(short1).TargetPath==exe)File.Delete(short1);}
+    foreach(var shortcut in new[]{start,desktop})if(File.Exists(shortcut)){dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");if(shell.CreateShortcut(shortcut).TargetPath==exe)File.Delete(shortcut);}
     // Remaining PE is the running file that Windows unlocks after this process exits.
-    File.Move(exe,Path.Combine(Path.GetTempPath(),"Orbita-"+Guid.NewGuid().ToString("N")+".tmp"));if(Directory.GetFileSystemEntries(root).Length==0)Directory.Delete(root);Registry.CurrentUser.DeleteSubKey(Reg,false);}}
+    File.Move(exe,Path.Combine(Path.GetTempPath(),"Orbita-"+Guid.NewGuid().ToString("N")+".tmp"));if(Directory.GetFileSystemEntries(root).Length==0)Directory.Delete(root);Registry.CurrentUser.DeleteSubKey(UninstallKey,false);}}
