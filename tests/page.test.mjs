@@ -1,4 +1,4 @@
-// Job 8: the agenda in Debian's Chromium, driven by playwright-core, against a real server.
+// The agenda in Debian's Chromium, driven by playwright-core, against a real server.
 import assert from 'node:assert/strict';
 import { test } from 'node:test';
 import { chromium } from 'playwright-core';

@@ -1,4 +1,4 @@
-// Jobs 1 to 6: the built installer and launcher under Mono, each user in a temporary HOME. The
+// The built installer and launcher under Mono, each user in a temporary HOME. The
 // README's test command runs this under xvfb-run, so the programs and xdotool share DISPLAY.
 import assert from 'node:assert/strict';
 import { execFileSync, spawn, spawnSync } from 'node:child_process';

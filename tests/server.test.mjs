@@ -1,4 +1,4 @@
-// Job 7 and the server's side of jobs 2 and 8, on real server processes.
+// The server, with its side of the reminders and of the agenda's storage, on real server processes.
 import assert from 'node:assert/strict';
 import { once } from 'node:events';
 import fs from 'node:fs';
